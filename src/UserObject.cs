@@ -540,9 +540,8 @@ namespace digitalSignage
                 cmd.ExecuteNonQuery();
             }
 
-            EmailResetPwd(ad, args, reset_id, p.login_id);
-
             args.result.msg = "ok";
+            EmailResetPwd(ad, args, reset_id, p.login_id);
             return;
         }
 
