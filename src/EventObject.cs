@@ -115,8 +115,8 @@ values (@id, @display_id, @organizer, @description, @venue, @floor, @dt, @end_dt
                     c.Parameters.AddWithValue("@description", o.description.ToDbValue());
                     c.Parameters.AddWithValue("@venue", o.venue.ToDbValue());
                     c.Parameters.AddWithValue("@floor", o.floor.ToDbValue());
-                    c.Parameters.AddWithValue("@dt", o.dt.ToDbValue());
-                    c.Parameters.AddWithValue("@end_dt", o.end_dt.ToDbValue());
+                    c.Parameters.AddWithValue("@dt", CFuncs.FmtToSysDate(o.dt).ToDbValue());
+                    c.Parameters.AddWithValue("@end_dt", CFuncs.FmtToSysDate(o.end_dt).ToDbValue());
                     c.Parameters.AddWithValue("@start_time", o.start_time.ToDbValue());
                     c.Parameters.AddWithValue("@end_time", o.end_time.ToDbValue());
                     // mod_on is always set from the server clock, and any value sent in is
@@ -155,8 +155,6 @@ where id=@id;";
                     c.Parameters.AddWithValue("@description", o.description.ToDbValue());
                     c.Parameters.AddWithValue("@venue", o.venue.ToDbValue());
                     c.Parameters.AddWithValue("@floor", o.floor.ToDbValue());
-                    // The update converts dt and end_dt with FmtToSysDate, but the insert stores
-                    // them as given, so new events must already arrive in the stored format.
                     c.Parameters.AddWithValue("@dt", CFuncs.FmtToSysDate(o.dt).ToDbValue());
                     c.Parameters.AddWithValue("@end_dt", CFuncs.FmtToSysDate(o.end_dt).ToDbValue());
                     c.Parameters.AddWithValue("@start_time", o.start_time.ToDbValue());
@@ -289,10 +287,8 @@ from tb_event
                         {
                             c.CommandText += " and ";
                         }
-                        // The same @display_id name is reused here, so if display_id is also set,
-                        // the second AddWithValue adds a second parameter with the same name.
-                        c.CommandText += " id in (select id from tb_event_display where display_id=@display_id)";
-                        c.Parameters.AddWithValue("@display_id", o.has_display_id.GuidToStr().ToDbValue());
+                        c.CommandText += " id in (select id from tb_event_display where display_id=@has_display_id)";
+                        c.Parameters.AddWithValue("@has_display_id", o.has_display_id.GuidToStr().ToDbValue());
                         isw = true;
                     }
                 }

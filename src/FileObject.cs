@@ -317,7 +317,7 @@ namespace digitalSignage
                                             file_name = @file_name
                                             and id1 = @id1
                                     ;";
-                    cmd.Parameters.AddWithValue("@file_name", fObj.file_name.ToDbValue());
+                    cmd.Parameters.AddWithValue("@file_name", p.file_name.ToDbValue());
                     cmd.Parameters.AddWithValue("@id1", p.id1.ToDbValue());
                 }
 

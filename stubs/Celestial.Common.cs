@@ -126,7 +126,8 @@ namespace Celestial.Common
             return v == null ? DBNull.Value : (object)v;
         }
 
-        public static string GuidToStr(this Guid g) { return g.ToString(); }
+        /// <summary>The Guid's lower-case text; empty for Guid.Empty.</summary>
+        public static string GuidToStr(this Guid g) { return g == Guid.Empty ? "" : g.ToString(); }
 
         /// <summary>The Guid as a quoted literal for DataTable.Select.</summary>
         public static string ToSql(this Guid g) { return "'" + g.GuidToStr() + "'"; }
