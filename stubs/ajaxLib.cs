@@ -66,14 +66,27 @@ namespace ajaxLib.QueryService
         }
     }
 
-    /// <summary>A command whose request data (JSON) is read into a T and handed to HandleRequest; no data gives null.</summary>
+    /// <summary>A command whose request data (JSON) is read into a T and handed to HandleRequest; no data gives null.
+    /// A member sent as null or "" gets its type's empty value (Guid.Empty, 0, DateTime.MinValue), as when it is left out.</summary>
     public class CmdWithDataClassBase<T> : CmdBase
     {
         public Action<CommandRequestArgs, CAdapter, string, object> HandleRequest;
         public override void Run(CommandRequestArgs args, CAdapter ad, string axn, string data)
         {
-            object o = string.IsNullOrEmpty(data) ? null : (object)JsonConvert.DeserializeObject<T>(data);
+            object o = string.IsNullOrEmpty(data) ? null : (object)JsonConvert.DeserializeObject<T>(data, new EmptyAsDefault());
             HandleRequest(args, ad, axn, o);
+        }
+    }
+
+    class EmptyAsDefault : JsonConverter
+    {
+        public override bool CanConvert(Type t) { return t.IsValueType && Nullable.GetUnderlyingType(t) == null; }
+        public override bool CanWrite { get { return false; } }
+        public override void WriteJson(JsonWriter w, object value, JsonSerializer s) { throw new NotSupportedException(); }
+        public override object ReadJson(JsonReader r, Type t, object existing, JsonSerializer s)
+        {
+            if (r.TokenType == JsonToken.Null || "".Equals(r.Value)) return Activator.CreateInstance(t);
+            return Newtonsoft.Json.Linq.JToken.Load(r).ToObject(t);
         }
     }
 
