@@ -273,6 +273,7 @@ namespace digitalSignage
         {
             p.axn = "for-export";
             string data = GetDataList(ad, args, p).ToJSONString();
+            if (args.result.msg.IsEqual("access_deny")) return null;
 
             string export_folder = CFuncs.GetAppDir() + "contents\\" + p.id1;
             CFuncs.EnsureFolderExists(export_folder);
@@ -283,6 +284,12 @@ namespace digitalSignage
 
         public static void Delete(CAdapter ad, CommandRequestArgs args, CQueryParam p)
         {
+            if ( CFuncs.GetCurrentSessUid().IsEmpty())
+            {
+                args.result.msg ="access_deny";
+                return;
+            }
+
             if (p.file_name.IsEmpty() ){
                 args.result.msg ="File name cannot be blank";
                 return;

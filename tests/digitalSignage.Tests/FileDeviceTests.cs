@@ -11,6 +11,7 @@ public class FileDeviceTests
         var admin = Client.Admin();
         string d1 = admin.CreateDisplay(Client.Unique("f")), d2 = admin.CreateDisplay(Client.Unique("f"));
         Assert.Equal("ok", admin.M("file", "s", new { file_name = "clip one.jpg", file_size = 2 * 1024 * 1024, start_time = "08:00", id_list = new[] { d1, d2 } }));
+        Assert.Equal("access_deny", new Client().M("file", "d", new { file_name = "clip one.jpg", id_list = new[] { d2 } }));
 
         var row = Assert.Single(admin.Rows("file", "l", new { id_list = new[] { d1 } }))!;
         Assert.Equal("clip_one.jpg", (string?)row["file_name"]);
