@@ -145,6 +145,17 @@ namespace digitalSignage
                         need_and = true;
                     }
 
+                    if( o.directory.IsNotEmpty() )
+                    {
+                        if( need_and )
+                        {
+                            c1.CommandText += @" and ";
+                        }
+                        c1.CommandText += "directory=@directory";
+                        c1.Parameters.AddWithValue( "@directory", o.directory.ToDbValue() );
+                        need_and = true;
+                    }
+
                     if( o.is_in_use.IsNotEmpty() )
                     {
                         if( need_and )

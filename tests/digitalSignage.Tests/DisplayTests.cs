@@ -16,6 +16,7 @@ public class DisplayTests
         var rows = admin.Rows("display", "l", new { name });
         Assert.Equal(2, rows.Count);
         Assert.Equal(name + "-main", (string?)Assert.Single(admin.Rows("display", "l", new { name = name + "-dir" }), r => (string?)r!["id"] == id)!["name"]);
+        Assert.Equal(id, (string?)Assert.Single(admin.Rows("display", "l", new { directory = name + "-dir" }))!["id"]);
 
         var in_use = admin.Rows("display", "is_in_use", new { name });
         Assert.Equal(id, (string?)Assert.Single(in_use)!["id"]);
