@@ -116,6 +116,7 @@ namespace digitalSignage
                                     , end_dt = @end_dt
                                     , start_time = @start_time
                                     , end_time = @end_time                                        
+                                    , file_size = @file_size
                                     , modified_by = @modified_by
                                     , modified_on = @modified_on
                                 where 
@@ -123,6 +124,7 @@ namespace digitalSignage
                                     and id1 = @id1
                                 ;";
                 cmd.Parameters.AddWithValue("@file_name", p.file_name.ToDbValue());
+                cmd.Parameters.AddWithValue("@file_size", Math.Round(file_size_mb,2).ToString().ToDbValue());
                 cmd.Parameters.AddWithValue("@dt", p.dt.ToDbValue());
                 cmd.Parameters.AddWithValue("@end_dt", p.end_dt.ToDbValue());
                 cmd.Parameters.AddWithValue("@id1", p.id1.ToDbValue());

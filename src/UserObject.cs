@@ -83,7 +83,7 @@ namespace digitalSignage
                     return;
                 }
                 int min_pwd_length = CFuncs.ReadConfig("min_pwd_length").ToInt();
-                if (p.pwd.Length < min_pwd_length)
+                if (p.pwd.ToStr().Length < min_pwd_length)
                 {
                     args.result.msg = "Password should be minimum of " + min_pwd_length.ToStr() + " in length";
                     return;
@@ -805,7 +805,7 @@ namespace digitalSignage
                 _reset_daily_counter = 0;
             }
             int max_reset_daily = CFuncs.ReadConfig("max_reset_daily").ToInt();
-            if (_reset_daily_counter == max_reset_daily)
+            if (_reset_daily_counter >= max_reset_daily)
             {
                 args.result.msg = "Maximum reset password request";
                 return;
