@@ -6,7 +6,6 @@ using System.Data.SQLite;
 using System.IO;
 using Celestial.Common;
 using ajaxLib;
-using Celestial.FileSystem;
 
 using Celestial.DB.DataLib;
 

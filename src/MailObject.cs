@@ -4,7 +4,6 @@ using System.Data;
 using System.Data.SQLite;
 using Celestial.Common;
 using ajaxLib;
-using Celestial.FileSystem;
 
 using Celestial.DB.DataLib;
 using System.Net.Mail;

@@ -9,7 +9,6 @@ using System.Data.SQLite;
 
 using Celestial;
 using Celestial.Common;
-using Celestial.Data;
 using Celestial.DB;
 using Celestial.DB.DataLib;
 

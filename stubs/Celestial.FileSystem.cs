@@ -1,6 +1,0 @@
-// Stand-in replacement for the maker's Celestial.FileSystem library, which no registry serves. src/
-// imports this namespace but calls none of its members; this type only lets the import resolve.
-namespace Celestial.FileSystem
-{
-    internal static class Placeholder { }
-}
