@@ -108,8 +108,7 @@ namespace digitalSignage
                                         order by dev_loc, dev_name
                                         ;";
 
-                t = ad.GetTable( c );
-                return t;
+                return ad.GetTable( c );
             }
 
         }

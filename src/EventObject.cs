@@ -593,8 +593,7 @@ from tb_event
             // The file path must lie under the application root, because the root's length is cut
             // off the front before the app URL is prefixed; a path outside the root gives a wrong
             // URL or throws.
-            f = f.Substring(_base_url.Length).Replace('\\', '/').Insert(0, _app_url);
-            return f;
+            return f.Substring(_base_url.Length).Replace('\\', '/').Insert(0, _app_url);
         }
 
 

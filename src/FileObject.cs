@@ -264,8 +264,7 @@ namespace digitalSignage
                                 where 
                                     id1 in (" + ids +  ") order by file_name;";
                 }
-                dt = ad.GetTable(cmd);
-                return dt;
+                return ad.GetTable(cmd);
             }
 
         }
@@ -300,8 +299,6 @@ namespace digitalSignage
                 return;
             }
 
-            FileObject fObj = new FileObject();
-            p.CopyTo(fObj);
             bool is_deleted = false;
 
             using (SQLiteCommand cmd = ad.DbConn.CreateCommand() as SQLiteCommand)

@@ -365,9 +365,6 @@ namespace digitalSignage
                 return;
             }
 
-            var s = new UserObject();
-            p.CopyTo(s);
-
             bool found;
             using (SQLiteCommand cmd = ad.DbConn.CreateCommand() as SQLiteCommand)
             {
@@ -379,7 +376,7 @@ namespace digitalSignage
                                     ";
                 #endregion
 
-                cmd.Parameters.AddWithValue("@user_id", s.user_id.GuidToStr().ToDbValue());
+                cmd.Parameters.AddWithValue("@user_id", p.user_id.GuidToStr().ToDbValue());
 
                 found = (cmd.ExecuteNonQuery() > 0);
             }
@@ -434,9 +431,7 @@ namespace digitalSignage
                 cmd.CommandText += " order by user_name;";
                 #endregion
 
-                dt = ad.GetTable(cmd);
-
-                return dt;
+                return ad.GetTable(cmd);
             }
         }
 
