@@ -227,10 +227,10 @@ from tb_event
                 }
                 
                 
-                bool isw = false;
+                bool need_and = false;
                 if (o != null)
                 {
-                    // The WHERE keyword is added only when at least one filter is set, and the isw
+                    // The WHERE keyword is added only when at least one filter is set, and the need_and
                     // flag decides whether " and " goes before each later condition. Keep the
                     // filter list in this check in step with the blocks below.
                     if (o.id.IsNotEmpty() || o.start_dt.IsNotEmpty() || o.venue.IsNotEmpty() || o.display_id.IsNotEmpty() || o.has_display_id.IsNotEmpty())
@@ -242,12 +242,12 @@ from tb_event
                     {
                         c.CommandText += " id=@id";
                         c.Parameters.AddWithValue("@id", o.id.GuidToStr().ToDbValue());
-                        isw = true;
+                        need_and = true;
                     }
 
                     if (o.start_dt.IsNotEmpty())
                     {
-                        if (isw)
+                        if (need_and)
                         {
                             c.CommandText += " and ";
                         }
@@ -257,39 +257,39 @@ from tb_event
                         // is not used.
                         c.CommandText += " @now between dt and end_dt";
                         c.Parameters.AddWithValue("@now", DateTime.Now.ToString("yyyyMMdd"));
-                        isw = true;
+                        need_and = true;
                     }
 
                     if (o.venue.IsNotEmpty())
                     {
-                        if (isw)
+                        if (need_and)
                         {
                             c.CommandText += " and ";
                         }
                         c.CommandText += " venue=@venue";
                         c.Parameters.AddWithValue("@venue", o.venue.ToDbValue());
-                        isw = true;
+                        need_and = true;
                     }
 
                     if (o.display_id.IsNotEmpty())
                     {
-                        if (isw)
+                        if (need_and)
                         {
                             c.CommandText += " and ";
                         }
                         c.CommandText += " display_id=@display_id";
                         c.Parameters.AddWithValue("@display_id", o.display_id.GuidToStr().ToDbValue());
-                        isw = true;
+                        need_and = true;
                     }
                     if (o.has_display_id.IsNotEmpty())
                     {
-                        if (isw)
+                        if (need_and)
                         {
                             c.CommandText += " and ";
                         }
                         c.CommandText += " id in (select id from tb_event_display where display_id=@has_display_id)";
                         c.Parameters.AddWithValue("@has_display_id", o.has_display_id.GuidToStr().ToDbValue());
-                        isw = true;
+                        need_and = true;
                     }
                 }
 
@@ -406,7 +406,7 @@ from tb_event
                     EventObject e;
                     // All links are loaded once, with no filter, and matched in memory per event
                     // rather than queried for each row.
-                    DataTable d = EventObject.GetMultipleDisplay(ad, null);
+                    DataTable links = EventObject.GetMultipleDisplay(ad, null);
                     foreach (DataRow item in dt.Rows)
                     {
                         // Uses an Add extension that creates the item, adds it to the list and
@@ -426,14 +426,14 @@ from tb_event
                         e.video_h = item["video_h"].ToInt();
                         e.video_display_layout = item["video_display_layout"].ToStr();
 
-                        if (d.IsNotEmpty()) {
+                        if (links.IsNotEmpty()) {
                             // The id is formatted as a SQL literal for DataTable.Select;
                             // display_list stays null when the event has no links.
-                            DataRow[] rd = d.Select("id={0}".FormatString( e.id.ToSql()));
-                            if (rd.Length > 0)
+                            DataRow[] event_links = links.Select("id={0}".FormatString( e.id.ToSql()));
+                            if (event_links.Length > 0)
                             {
                                 e.display_list = new List<string>();
-                                foreach (var sitem in rd)
+                                foreach (var sitem in event_links)
                                 {
                                     e.display_list.Add(sitem["display_id"].ToStr());
                                 }
@@ -523,9 +523,9 @@ from tb_event
             CFuncs.WriteToFile(path, s, false);
 
 
-            string sPath2 = System.IO.Path.Combine(destDir, "b.txt");
-            if (System.IO.File.Exists(sPath2)) System.IO.File.Delete(sPath2);
-            using (StreamWriter stream = new StreamWriter(sPath2))
+            string settings_path = System.IO.Path.Combine(destDir, "b.txt");
+            if (System.IO.File.Exists(settings_path)) System.IO.File.Delete(settings_path);
+            using (StreamWriter stream = new StreamWriter(settings_path))
             {
                 stream.WriteLine("ds_play_video=" + play_video.ToStr());
                 stream.WriteLine("ds_play_video_after=" + play_video_after_x_minute.ToStr());
@@ -623,20 +623,20 @@ from tb_event
             l = new List<string>();
             if (!string.IsNullOrWhiteSpace(s))
             {
-                string[] ss = s.Split(',');
-                foreach (string s1 in ss)
+                string[] parts = s.Split(',');
+                foreach (string part in parts)
                 {
-                    if (s1.Contains("&"))
+                    if (part.Contains("&"))
                     {
-                        string[] ss1 = s1.Split('&');
-                        foreach (string s11 in ss1)
+                        string[] sub_parts = part.Split('&');
+                        foreach (string sub_part in sub_parts)
                         {
-                            l.Add(s11.Trim());
+                            l.Add(sub_part.Trim());
                         }
                     }
                     else
                     {
-                        l.Add(s1.Trim());
+                        l.Add(part.Trim());
                     }
                 }
             }

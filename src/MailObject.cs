@@ -191,38 +191,38 @@ namespace digitalSignage
                                     ;";
                 dt = ad.GetTable(cmd);
 
-                MailObject RowList = null;
+                MailObject smtp_settings = null;
 
                 if (dt.IsNotEmpty())
                 {
-                    RowList = new MailObject();
+                    smtp_settings = new MailObject();
                     DataRow[] rows;
                     rows = dt.Select("prop_name='smtp_server'");
                     if (rows.IsNotEmpty())
                     {
-                        RowList.smtp_server = rows[0]["prop_value"].ToString();
+                        smtp_settings.smtp_server = rows[0]["prop_value"].ToString();
                     }
 
                     rows = dt.Select("prop_name='smtp_port'");
                     if (rows.IsNotEmpty())
                     {
-                        RowList.smtp_port = rows[0]["prop_value"].ToInt();
+                        smtp_settings.smtp_port = rows[0]["prop_value"].ToInt();
                     }
 
                     rows = dt.Select("prop_name='smtp_mailbox_uid'");
                     if (rows.IsNotEmpty())
                     {
-                        RowList.smtp_mailbox_uid = rows[0]["prop_value"].ToString();
+                        smtp_settings.smtp_mailbox_uid = rows[0]["prop_value"].ToString();
                     }
 
                     rows = dt.Select("prop_name='smtp_use_ssl'");
                     if (rows.IsNotEmpty())
                     {
-                        RowList.smtp_use_ssl = rows[0]["prop_value"].ToInt();
+                        smtp_settings.smtp_use_ssl = rows[0]["prop_value"].ToInt();
                     }
                 }
 
-                return RowList;
+                return smtp_settings;
             }
         }
 
